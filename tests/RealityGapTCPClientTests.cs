@@ -44,7 +44,7 @@ namespace Tests
         public void ConnectReportsSuccessThenInactiveServer()
         {
             NetworkStream server = Serve(new RealityGapTCPClient());
-            int port = ((IPEndPoint)server.Socket.LocalEndPoint!).Port; // nothing listens there any more
+            int port = ((IPEndPoint)server.Socket.LocalEndPoint).Port; // nothing listens there any more
             Assert.StartsWith("Server is not active.", new RealityGapTCPClient().Connect("127.0.0.1", port));
         }
 
@@ -54,12 +54,12 @@ namespace Tests
             var client = new RealityGapTCPClient();
             NetworkStream server = Serve(client);
             server.Socket.NoDelay = true;
-            server.Write(Header(5));
+            byte[] header = Header(5);
+            server.Write(header);
             server.Write(Encoding.ASCII.GetBytes("hello"));
             Assert.Equal("hello", Poll(client));
             Assert.Equal(string.Empty, client.GetLatestMessage());
 
-            byte[] header = Header(5);
             server.Write(header, 0, 3);
             Thread.Sleep(100); // let the first piece arrive alone
             server.Write(header, 3, 5);
