@@ -65,6 +65,9 @@ namespace Tests
             server.Write(header, 3, 5);
             server.Write(Encoding.ASCII.GetBytes("world"));
             Assert.Equal("world", Poll(client));
+
+            server.Socket.Close(0); // a reset must not crash the reading thread
+            Thread.Sleep(200);
         }
 
         [Fact]

@@ -70,7 +70,15 @@ namespace RealityGapUnity3DTCPClient
         public void EndReading(IAsyncResult ar)
         {
             // how many bytes did the server send?
-            int bytesRead = mTcpClient.GetStream().EndRead(ar);
+            int bytesRead;
+            try
+            {
+                bytesRead = mTcpClient.GetStream().EndRead(ar);
+            }
+            catch (Exception)
+            {
+                return; // connection lost
+            }
             if (bytesRead == 0)
             {
                 return; // connection lost
