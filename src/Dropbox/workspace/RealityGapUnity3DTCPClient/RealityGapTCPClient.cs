@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text;
 using System.Net.Sockets;
 
@@ -37,7 +36,7 @@ namespace RealityGapUnity3DTCPClient
             string return_message = null;
             try
             {
-                mTcpClient = new System.Net.Sockets.TcpClient(serverIp, port);
+                mTcpClient = new TcpClient(serverIp, port);
                 StartRead();
                 return_message = "Connection success";
             }
@@ -112,7 +111,7 @@ namespace RealityGapUnity3DTCPClient
             }
             else if (mBytesRead == mBytesReadNeeded)
             {
-                mReceivedMessage = System.Text.Encoding.ASCII.GetString(mBufferMsg, 0, mMessageReadlength);
+                mReceivedMessage = Encoding.ASCII.GetString(mBufferMsg, 0, mMessageReadlength);
                
                 mReadSize = true;
 
@@ -135,7 +134,7 @@ namespace RealityGapUnity3DTCPClient
    
         public void SendData(string message)
         {
-            byte[] sendBufferMsg = System.Text.Encoding.ASCII.GetBytes(message);
+            byte[] sendBufferMsg = Encoding.ASCII.GetBytes(message);
             byte[] sendBufferMsgSize = new byte[4];
             sendBufferMsgSize[0] = (byte)(message.Length >> 24);
             sendBufferMsgSize[1] = (byte)(message.Length >> 16);
