@@ -122,7 +122,6 @@ namespace RealityGapUnity3DTCPClient
             {
                 BeginReading(); // carry on reading
             }
-            return;
         }
 
         public string GetLatestMessage()
